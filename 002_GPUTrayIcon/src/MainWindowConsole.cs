@@ -1,0 +1,100 @@
+using System;
+using System.Windows;
+using System.Runtime.InteropServices;
+using System.Timers;
+
+namespace GPUTrayIcon
+{
+    public partial class MainWindowConsole : Window
+    {
+        private const Int32 WM_POWERBROADCAST = 0x0218;
+        private const Int32 PBT_POWERSETTINGCHANGE = 0x8013;
+
+        Guid GUID_LIDSWITCH_STATE_CHANGE = new Guid(0xBA3E0F4D, 0xB817, 0x4094, 0xA2, 0xD1, 0xD5, 0x63, 0x79, 0xE6, 0xA0, 0xF3);
+        Guid GUID_ACDC_POWER_SOURCE = new Guid(0x5D3E9A59, 0xE9D5, 0x4B00, 0xa6, 0xbd, 0xff, 0x34, 0xff, 0x51, 0x65, 0x48);
+        Guid GUID_BATTERY_PERCENTAGE_REMAINING = new Guid(0xA7AD8041, 0xB45A, 0x4CAE, 0x87, 0xA3, 0xEE, 0xCB, 0xB4, 0x68, 0xA9, 0xE1);
+
+        [DllImport("User32",
+          EntryPoint = "RegisterPowerSettingNotification",
+          CallingConvention = CallingConvention.StdCall)]
+        private static extern IntPtr RegisterPowerSettingNotification(IntPtr hRecipient,
+          ref Guid PowerSettingGuid, Int32 Flags);
+
+        /// <summary>
+        /// A flags value of 0 tells Windows that hRecipient is a window handle.
+        /// </summary>
+        private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0x00000000;
+
+
+        /// <summary>
+        /// Data is only the first byte of a payload whose real size is given by DataLength, so the
+        /// struct must be read from the message pointer and never built by hand.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
+        internal struct POWERBROADCAST_SETTING
+        {
+            public Guid PowerSetting;
+            public UInt32 DataLength;
+            public Byte Data;
+        }
+
+
+        private System.Timers.Timer _timer;
+        public MainWindowConsole()
+        {
+            InitializeComponent();
+        }
+
+        private void buttonEnableTimer_Click(object sender, RoutedEventArgs e)
+        {
+        }
+
+        private void buttonDisableTimer_Click(object sender, RoutedEventArgs e)
+        {
+        }
+
+        private bool _isACMode;
+        public bool IsACMode
+        {
+            get
+            {
+                return _isACMode;
+            }
+            set
+            {
+                // Setting the same value again does nothing, so a thread is started only when the
+                // value actually changes.
+                if (_isACMode == value) return;
+                _isACMode = value;
+                // The new value has already been stored at this point, so the change is recorded
+                // even though no clock change is made.
+                if (!App.UserOverLock)
+                {
+                    LogWriter<MainWindow2>.log_info("!App.UserOverLock == true, force return", "Set_IsACMode");
+                    return;
+                }
+                if (value)
+                {
+                    // Each change runs on its own background thread so the window is not blocked,
+                    // and IsBackground lets the process exit without waiting for that work.
+                    new System.Threading.Thread(new System.Threading.ThreadStart(() => {
+                        GPUOverLockHelper.set_overlock(App.MachineName);
+                    }))
+                    {
+                        IsBackground = true
+                    }.Start();
+                }
+                else
+                {
+                    new System.Threading.Thread(new System.Threading.ThreadStart(() => {
+                        GPUOverLockHelper.set_default_clock();
+                    }))
+                    {
+                        IsBackground = true
+                    }.Start();
+                }
+            }
+        }
+
+    }
+} //namespace GPUTrayIcon
