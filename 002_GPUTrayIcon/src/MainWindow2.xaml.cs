@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using GPUTrayIcon;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Dynamic;
 using System.Runtime.InteropServices;
 using System.Security.Principal;

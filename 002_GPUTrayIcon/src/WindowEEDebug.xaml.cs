@@ -31,7 +31,7 @@ namespace GPUTrayIcon
         /// word captured in a group of the same name.
         /// </summary>
         static readonly string _gpuOverClockPattern = string.Format("{0}:(?<{0}>{1})",
-                                                                                                    GAMING_CENTER_ACTION.GPUOVERCLOCK,
+                                                                                                    GAMING_CENTER_ACTION.GPU_OVERCLOCK,
                                                                                                     @"[\w]+");
 
         /// <summary>
@@ -1549,7 +1549,7 @@ namespace GPUTrayIcon
                                                 _gpuOverClockPattern);
                 // Only the value "1" turns overclocking on; any other word turns it off. The match
                 // is not anchored, so the pair may appear anywhere in the item.
-                var gpuOverClock = mc.Groups[GAMING_CENTER_ACTION.GPUOVERCLOCK].Value;
+                var gpuOverClock = mc.Groups[GAMING_CENTER_ACTION.GPU_OVERCLOCK].Value;
 
                 var gpuOverClockOn = (gpuOverClock == "1");
 
