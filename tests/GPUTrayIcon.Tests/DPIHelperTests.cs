@@ -5,29 +5,36 @@ using Xunit;
 namespace GPUTrayIcon.Tests
 {
     /// <summary>
-    /// Writes HKCU\Control Panel\Desktop in Mono's registry, as DPIHelper reads it.
+    /// Writes HKCU\Control Panel\Desktop in Mono's registry, as DPIHelper reads it, and puts the
+    /// values that were there back afterwards.
     /// </summary>
     public class DPIHelperTests : IDisposable
     {
         static readonly string[] ValueNames = { "Win8DpiScaling", "LogPixels", "DesktopDPIOverride" };
+        readonly object[] _savedValues = new object[ValueNames.Length];
 
         public DPIHelperTests()
         {
-            delete_values();
+            using (RegistryKey desktop = Registry.CurrentUser.CreateSubKey(@"Control Panel\Desktop"))
+            {
+                for (int i = 0; i < ValueNames.Length; i++)
+                {
+                    _savedValues[i] = desktop.GetValue(ValueNames[i]);
+                    desktop.DeleteValue(ValueNames[i], false);
+                }
+            }
         }
 
         public void Dispose()
         {
-            delete_values();
-        }
-
-        static void delete_values()
-        {
             using (RegistryKey desktop = Registry.CurrentUser.CreateSubKey(@"Control Panel\Desktop"))
             {
-                foreach (string name in ValueNames)
+                for (int i = 0; i < ValueNames.Length; i++)
                 {
-                    desktop.DeleteValue(name, false);
+                    if (_savedValues[i] == null)
+                        desktop.DeleteValue(ValueNames[i], false);
+                    else
+                        desktop.SetValue(ValueNames[i], _savedValues[i]);
                 }
             }
         }
