@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using System.Timers;
 
@@ -43,14 +44,102 @@ namespace GPUTrayIcon
         public MainWindowConsole()
         {
             InitializeComponent();
+            this.SourceInitialized += MainWindowConsole_SourceInitialized;
+        }
+
+        void MainWindowConsole_SourceInitialized(object sender, EventArgs e)
+        {
+            try
+            {
+                // As in MainWindow2: AC/DC changes reach this window only once it is registered.
+                IntPtr hwnd = new WindowInteropHelper(this).Handle;
+                RegisterPowerSettingNotification(hwnd, ref GUID_ACDC_POWER_SOURCE, DEVICE_NOTIFY_WINDOW_HANDLE);
+                HwndSource.FromHwnd(hwnd).AddHook(WndProc);
+            }
+            catch
+            {
+            }
+        }
+
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        {
+            try
+            {
+                if (msg == WM_POWERBROADCAST)
+                    this.OnPowerBroadcast(wParam, lParam);
+            }
+            catch
+            {
+            }
+            return IntPtr.Zero;
+        }
+
+        private void OnPowerBroadcast(IntPtr wParam, IntPtr lParam)
+        {
+            if (wParam.ToInt32() == PBT_POWERSETTINGCHANGE)
+            {
+                var settings = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(lParam, typeof(POWERBROADCAST_SETTING));
+                if (settings.PowerSetting == GUID_ACDC_POWER_SOURCE)
+                    this.IsACMode = (settings.Data == 0);
+            }
         }
 
         private void buttonEnableTimer_Click(object sender, RoutedEventArgs e)
         {
+            if (_timer == null)
+            {
+                _timer = new System.Timers.Timer();
+                _timer.Elapsed += _timer_Elapsed;
+                _timer.Interval = 3000;
+            }
+            _timer.Start();
         }
 
         private void buttonDisableTimer_Click(object sender, RoutedEventArgs e)
         {
+            if (_timer != null)
+                _timer.Stop();
+        }
+
+        void _timer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            // Each tick adds one line; a value whose read fails shows DataNotAvailable.
+            string na = App.cls_lang.DataNotAvailable;
+            string cpuFan = na, gpuFan = na, gpuClock = na, memoryClock = na, temperature = na;
+            int value;
+            if (ACPIHelper.get_cpu_fan_speed(out value))
+                cpuFan = value.ToString();
+            else
+                LogWriter<MainWindow2>.log_info("get_cpu_fan_speed failed", "_timer_Elapsed");
+            if (ACPIHelper.get_gpu_fan_speed(out value))
+                gpuFan = value.ToString();
+            else
+                LogWriter<MainWindow2>.log_info("get_gpu_fan_speed failed", "_timer_Elapsed");
+
+            string gpu_info = string.Empty;
+            int cur_gpu_clock, cur_memory_clock, gpu_temperature, cur_fan, cur_powerlimit;
+            if (!NavpiWrapper.NavpiGPUProvider.read_gpu_info(ref gpu_info))
+                LogWriter<MainWindow2>.log_info("read_gpu_info failed", "_timer_Elapsed");
+            else if (!GPUInfoParser.read_gpu_variable_data2(gpu_info, out cur_gpu_clock, out cur_memory_clock,
+                         out gpu_temperature, out cur_fan, out cur_powerlimit))
+                LogWriter<MainWindow2>.log_info("read_gpu_variable_data2 failed", "_timer_Elapsed");
+            else
+            {
+                gpuClock = cur_gpu_clock.ToString();
+                memoryClock = cur_memory_clock.ToString();
+                temperature = gpu_temperature.ToString();
+            }
+
+            string line = string.Format("{0:T}  CPU fan {1}  GPU fan {2}  GPU clock {3}  Memory clock {4}  Temperature {5}",
+                DateTime.Now, cpuFan, gpuFan, gpuClock, memoryClock, temperature);
+            try
+            {
+                // The dispatcher may already be shutting down when the window closes.
+                this.Dispatcher.Invoke(() => { _listBox.Items.Add(line); });
+            }
+            catch
+            {
+            }
         }
 
         private bool _isACMode;
