@@ -140,10 +140,9 @@ namespace GPUControlInstallLib
                         MessageBox(hWnd, "please silent-install BRIVERIA GPU Tweak with administrative privilege", "", (int)type);
                         try
                         {
-                            // Rollback is only called here and nothing returns or throws
-                            // afterwards, so the check goes on to the configuration files and
-                            // base.OnBeforeInstall still runs.
-                            this.Rollback(savedState);
+                            // The install exception stops the install here; the installer then
+                            // rolls back.
+                            throw new InstallException("please silent-install BRIVERIA GPU Tweak with administrative privilege");
                         }
                         catch
                         {
@@ -196,7 +195,7 @@ namespace GPUControlInstallLib
 
                 try
                 {
-                    this.Rollback(savedState);
+                    throw new InstallException("BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt");
                 }
                 catch
                 {
@@ -204,8 +203,7 @@ namespace GPUControlInstallLib
                 }
             }
 
-            // Also reached after the Rollback calls above, since neither failure path returns
-            // early.
+            // Reached only when neither failure path above has thrown.
             base.OnBeforeInstall(savedState); 
         }
 
@@ -324,9 +322,13 @@ namespace GPUControlInstallLib
                     }
                     catch (Exception ex)
                     {
-                        // The error is shown even in quiet mode, and the commit still continues to
-                        // base.OnCommitted.
-                        System.Windows.Forms.MessageBox.Show(ex.Message);
+                        // A quiet install logs the error instead of blocking on a box, and the
+                        // commit fails.
+                        if (_isSilentInstall)
+                            write_file(_silentInstallLogFile, ex.Message);
+                        else
+                            System.Windows.Forms.MessageBox.Show(ex.Message);
+                        throw new InstallException(ex.Message, ex);
                     }
                     finally
                     {
