@@ -63,7 +63,7 @@ namespace GPUTrayIcon
         private void SetNotifyIcon(string iconPrefix)
         {
             // The prefix selects the icon file; for example, "Red" loads Images/RedOrb.ico.
-            var appIcon = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,/Images/" + iconPrefix + "Orb.ico")).Stream;
+            var appIcon = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Images/" + iconPrefix + "Orb.ico")).Stream;
             _targetNotifyIcon.Icon = new System.Drawing.Icon(appIcon);
         }
 
@@ -208,6 +208,7 @@ namespace GPUTrayIcon
                 // IsChecked is set before the handlers are attached, so the initial value does not
                 // fire Checked and write back to App.UserOverLock.
                 this.checkBoxOverLock.IsChecked = App.UserOverLock;
+                this.buttonApply.IsEnabled = App.UserOverLock;
                 this.checkBoxOverLock.Unchecked += checkBoxOverLock_Unchecked;
                 this.checkBoxOverLock.Checked += checkBoxOverLock_Checked;
 
@@ -501,7 +502,13 @@ namespace GPUTrayIcon
             System.Threading.Thread thr = new System.Threading.Thread(
                 (object data) =>
                 {
-                    GPUOverLockHelper.set_overlock((double)data);
+                    try
+                    {
+                        GPUOverLockHelper.set_overlock((double)data);
+                    }
+                    catch
+                    {
+                    }
                 });
 
             thr.IsBackground = true;

@@ -167,7 +167,13 @@ namespace GPUTrayIcon
                     // Each change runs on its own background thread so the window is not blocked,
                     // and IsBackground lets the process exit without waiting for that work.
                     new System.Threading.Thread(new System.Threading.ThreadStart(() => {
-                        GPUOverLockHelper.set_overlock(App.MachineName);
+                        try
+                        {
+                            GPUOverLockHelper.set_overlock(App.MachineName);
+                        }
+                        catch
+                        {
+                        }
                     }))
                     {
                         IsBackground = true
@@ -176,7 +182,13 @@ namespace GPUTrayIcon
                 else
                 {
                     new System.Threading.Thread(new System.Threading.ThreadStart(() => {
-                        GPUOverLockHelper.set_default_clock();
+                        try
+                        {
+                            GPUOverLockHelper.set_default_clock();
+                        }
+                        catch
+                        {
+                        }
                     }))
                     {
                         IsBackground = true

@@ -157,9 +157,10 @@ namespace GPUTrayIcon
                     {
                         try
                         {
-                            // The saved user clock is written each time mains power returns,
-                            // including a value that was applied while on battery.
-                            GPUOverLockHelper.set_overlock(App.UserGpuClock);
+                            // The saved user clock is written each time mains power returns with
+                            // the boost on, including a value that was applied while on battery.
+                            if (App.UserOverLock)
+                                GPUOverLockHelper.set_overlock(App.UserGpuClock);
                             // The checker starts only after this 2 s pause, and its own tick still
                             // waits until 8 s after AC mode began.
                             Thread.Sleep(2000);
@@ -199,7 +200,7 @@ namespace GPUTrayIcon
         /// </summary>
         private void SetNotifyIcon()
         {
-            string fileName = "pack://application:,,/Images/Logo.ico";
+            string fileName = "pack://application:,,,/Images/Logo.ico";
             System.Windows.Resources.StreamResourceInfo streamInfo = System.Windows.Application.GetResourceStream(new Uri(fileName));
             this._targetNotifyIcon.Icon = new System.Drawing.Icon(streamInfo.Stream);
         }
@@ -496,7 +497,7 @@ namespace GPUTrayIcon
                     {
                         System.Windows.MessageBox.Show("BRIVERIA GPU Tweak Initialize Failed");
                         App currentApp = (App)App.Current;
-                        currentApp.Shutdown(-1);
+                        currentApp.Dispatcher.Invoke(new Action(() => currentApp.Shutdown(-1)));
                         return;
                     }
 
@@ -542,14 +543,18 @@ namespace GPUTrayIcon
                                         this.GPUFanSpeedFullOnControl.IsEnabled = true;
                                         new Thread(delegate()
                                         {
-                                            GPUOverLockHelper.set_overlock(App.UserGpuClock);
-                                            // With the fan choice on, forcing is left to the
-                                            // checker's ticks. With it off, the fan is released at
-                                            // once.
-                                            if (temp)
-                                                _DGPUCheckTimer.Start();
-                                            else
-                                                ACPIHelper.set_gpu_fan_full_speed(false);
+                                            try
+                                            {
+                                                GPUOverLockHelper.set_overlock(App.UserGpuClock);
+                                                // With the fan choice on, forcing is left to the
+                                                // checker's ticks. With it off, the fan is released
+                                                // at once.
+                                                if (temp)
+                                                    _DGPUCheckTimer.Start();
+                                                else
+                                                    ACPIHelper.set_gpu_fan_full_speed(false);
+                                            }
+                                            catch { }
                                         }) { IsBackground = true }.Start();
                                     }
                                     else
@@ -561,9 +566,13 @@ namespace GPUTrayIcon
                                         this.GPUFanSpeedFullOnControl.IsEnabled = false;
                                         new Thread(delegate()
                                         {
-                                            GPUOverLockHelper.set_default_clock();
-                                            this._DGPUCheckTimer.Stop();
-                                            ACPIHelper.set_gpu_fan_full_speed(false);
+                                            try
+                                            {
+                                                GPUOverLockHelper.set_default_clock();
+                                                this._DGPUCheckTimer.Stop();
+                                                ACPIHelper.set_gpu_fan_full_speed(false);
+                                            }
+                                            catch { }
                                         }) { IsBackground = true }.Start();
                                     }
 
@@ -1027,6 +1036,8 @@ namespace GPUTrayIcon
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
+            Microsoft.Win32.SystemEvents.PowerModeChanged -= new Microsoft.Win32.PowerModeChangedEventHandler(this.SystemEvents_PowerModeChanged);
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= new EventHandler(this.SystemEvents_DisplaySettingsChanged);
             if (_uiUpdateTimer != null)
             {
                 try
@@ -1134,8 +1145,12 @@ namespace GPUTrayIcon
                 {
                     new Thread(delegate()
                     {
-                        this._userApplyGpuClockTime = DateTime.Now;
-                        GPUOverLockHelper.set_overlock(App.UserGpuClock);
+                        try
+                        {
+                            this._userApplyGpuClockTime = DateTime.Now;
+                            GPUOverLockHelper.set_overlock(App.UserGpuClock);
+                        }
+                        catch { }
                     }) { IsBackground = true }.Start();
                 }
             }

@@ -101,6 +101,7 @@ namespace GPUTrayIcon
                 }
 
                 _isACMode = value;
+                _enterACModeChangeTime = DateTime.Now;
 
                 bool overClockOn = false;
                 if (value)
@@ -223,7 +224,7 @@ namespace GPUTrayIcon
         void SetNotifyIcon()
         {
             System.IO.Stream stream = System.Windows.Application.GetResourceStream(
-                                                            new Uri("pack://application:,,/Images/Logo.ico")).Stream;
+                                                            new Uri("pack://application:,,,/Images/Logo.ico")).Stream;
             _targetNotifyIcon.Icon = new System.Drawing.Icon(stream);
         }
 
@@ -585,7 +586,7 @@ namespace GPUTrayIcon
                     {
                         System.Windows.MessageBox.Show("BRIVERIA GPU Tweak Initialize Failed");
                         App app = (App)App.Current;
-                        app.Shutdown(-1);
+                        app.Dispatcher.Invoke(new Action(() => app.Shutdown(-1)));
                         return;
                     }
 
@@ -743,17 +744,24 @@ namespace GPUTrayIcon
                                     // is not requested, it is switched off explicitly.
                                     System.Threading.Thread overClockThread = new System.Threading.Thread(new ThreadStart(() =>
                                     {
-                                        GPUOverLockHelper.set_overlock(
-                                                                                          App.GPUDefaultData.DefaultBoostClock + _curGpuDeltaValue,
-                                                                                          App.GPUDefaultData.DefaultMemoryClock + _curMemoryClockDeltaValue);
+                                        try
+                                        {
+                                            GPUOverLockHelper.set_overlock(
+                                                                                              App.GPUDefaultData.DefaultBoostClock + _curGpuDeltaValue,
+                                                                                              App.GPUDefaultData.DefaultMemoryClock + _curMemoryClockDeltaValue);
 
-                                        if (temp)
-                                        {
-                                            _DGPUCheckTimer.Start();
+                                            if (temp)
+                                            {
+                                                _DGPUCheckTimer.Start();
+                                            }
+                                            else
+                                            {
+                                                ACPIHelper.set_gpu_fan_full_speed(false);
+                                            }
                                         }
-                                        else
+                                        catch
                                         {
-                                            ACPIHelper.set_gpu_fan_full_speed(false);
+
                                         }
                                         
                                     }));
@@ -768,11 +776,17 @@ namespace GPUTrayIcon
 
                                     System.Threading.Thread defaultThread = new System.Threading.Thread(new ThreadStart(() =>
                                     {
+                                        try
+                                        {
+                                            GPUOverLockHelper.set_default_clock();
+                                            _DGPUCheckTimer.Stop();
 
-                                        GPUOverLockHelper.set_default_clock();
-                                        _DGPUCheckTimer.Stop();
+                                            ACPIHelper.set_gpu_fan_full_speed(false);
+                                        }
+                                        catch
+                                        {
 
-                                        ACPIHelper.set_gpu_fan_full_speed(false);
+                                        }
                                     }));
                                     defaultThread.IsBackground = true;
                                     defaultThread.Start();
@@ -1573,17 +1587,24 @@ namespace GPUTrayIcon
 
                         System.Threading.Thread overClockThread = new System.Threading.Thread(new ThreadStart(() =>
                         {
-                            GPUOverLockHelper.set_overlock(
-                                                                             App.GPUDefaultData.DefaultBoostClock + _curGpuDeltaValue,
-                                                                             App.GPUDefaultData.DefaultMemoryClock + _curMemoryClockDeltaValue);
+                            try
+                            {
+                                GPUOverLockHelper.set_overlock(
+                                                                                 App.GPUDefaultData.DefaultBoostClock + _curGpuDeltaValue,
+                                                                                 App.GPUDefaultData.DefaultMemoryClock + _curMemoryClockDeltaValue);
 
-                            if (temp)
-                            {
-                                _DGPUCheckTimer.Start();
+                                if (temp)
+                                {
+                                    _DGPUCheckTimer.Start();
+                                }
+                                else
+                                {
+                                    ACPIHelper.set_gpu_fan_full_speed(false);
+                                }
                             }
-                            else
+                            catch
                             {
-                                ACPIHelper.set_gpu_fan_full_speed(false);
+
                             }
                             
                         }));
@@ -1596,11 +1617,18 @@ namespace GPUTrayIcon
                         GPUFanSpeedFullOnControl.IsEnabled = false;
                         System.Threading.Thread defaultThread = new System.Threading.Thread(new ThreadStart(() =>
                         {
-                            GPUOverLockHelper.set_default_clock();
+                            try
+                            {
+                                GPUOverLockHelper.set_default_clock();
 
-                            _DGPUCheckTimer.Stop();
+                                _DGPUCheckTimer.Stop();
 
-                            ACPIHelper.set_gpu_fan_full_speed(false);
+                                ACPIHelper.set_gpu_fan_full_speed(false);
+                            }
+                            catch
+                            {
+
+                            }
 
                             System.Threading.Thread.Sleep(500);
 
@@ -1653,6 +1681,8 @@ namespace GPUTrayIcon
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
+            SystemEvents.PowerModeChanged -= new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
+            SystemEvents.SessionSwitch -= new SessionSwitchEventHandler(SystemEvents_SessionSwitch);
             if (_DGPUCheckTimer != null)
             {
                 try
@@ -2072,9 +2102,10 @@ namespace GPUTrayIcon
                     _gpuClockOverClockSetting[App.MachineName.ToUpper()].MemoryClock = memoryClock;
                     write_test_mode_setting(_gpuClockOverClockSetting);
 
-                    // On battery the new targets are only saved and shown. The IsACMode setter
-                    // applies them from the deltas on the next switch to AC.
-                    if (IsACMode)
+                    // On battery, or with overclocking off, the new targets are only saved and
+                    // shown. They are applied from the deltas on the next switch to AC or when
+                    // overclocking is turned on.
+                    if (IsACMode && App.UserOverLock)
                     {
                         System.Threading.Thread overClockThread = new System.Threading.Thread(new ThreadStart(() =>
                         {

@@ -64,6 +64,7 @@ namespace GPUTrayIcon
                     return;
                 }
                 _isACMode = value;
+                _enterACModeChangeTime = DateTime.Now;
                 if (value)
                 {
                     _enterACModeTime = DateTime.Now;
@@ -148,7 +149,7 @@ namespace GPUTrayIcon
 
         private void SetNotifyIcon()
         {
-            var iconStream = Application.GetResourceStream(new Uri("pack://application:,,/Images/Logo.ico")).Stream;
+            var iconStream = Application.GetResourceStream(new Uri("pack://application:,,,/Images/Logo.ico")).Stream;
             _targetNotifyIcon.Icon = new System.Drawing.Icon(iconStream);
         }
 
@@ -409,7 +410,7 @@ namespace GPUTrayIcon
                     {
                         MessageBox.Show("BRIVERIA GPU Tweak Initialize Failed");
                         var curApp = (App)Application.Current;
-                        curApp.Shutdown(-1);
+                        curApp.Dispatcher.Invoke(new Action(() => curApp.Shutdown(-1)));
                         return;
                     }
                     // Provider failures are only logged. The window still runs, and timer ticks
@@ -446,7 +447,13 @@ namespace GPUTrayIcon
                                         {
                                             new Thread (() =>
                                             {
-                                                GPUOverLockHelper.set_overlock(App.MachineName);
+                                                try
+                                                {
+                                                    GPUOverLockHelper.set_overlock(App.MachineName);
+                                                }
+                                                catch
+                                                {
+                                                }
                                             })
                                             { IsBackground = true }.Start();
                                         }
@@ -454,7 +461,13 @@ namespace GPUTrayIcon
                                         {
                                             new Thread (() =>
                                             {
-                                                GPUOverLockHelper.set_default_clock();
+                                                try
+                                                {
+                                                    GPUOverLockHelper.set_default_clock();
+                                                }
+                                                catch
+                                                {
+                                                }
                                             })
                                             { IsBackground = true }.Start();
                                         }
@@ -1098,7 +1111,13 @@ namespace GPUTrayIcon
                             {
                                 new Thread (() =>
                                 {
-                                    GPUOverLockHelper.set_overlock(App.MachineName);
+                                    try
+                                    {
+                                        GPUOverLockHelper.set_overlock(App.MachineName);
+                                    }
+                                    catch
+                                    {
+                                    }
                                 })
                                 { IsBackground = true }.Start();
                             }
@@ -1106,7 +1125,13 @@ namespace GPUTrayIcon
                             {
                                 new Thread (() =>
                                 {
-                                    GPUOverLockHelper.set_default_clock();
+                                    try
+                                    {
+                                        GPUOverLockHelper.set_default_clock();
+                                    }
+                                    catch
+                                    {
+                                    }
                                     Thread.Sleep(500);
                                 })
                                 { IsBackground = true }.Start();
@@ -1143,6 +1168,8 @@ namespace GPUTrayIcon
         /// </summary>
         protected override void OnClosed (EventArgs e)
         {
+            Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+            Microsoft.Win32.SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
             if (IsACMode && App.UserOverLock)
             {
                 new Thread (() => {
