@@ -42,7 +42,7 @@ namespace GPUTrayIcon
         /// Expands to "GPU_OVERCLOCK:(?&lt;GPU_OVERCLOCK&gt;[\w]+)". For example, "GPU_OVERCLOCK:1"
         /// captures "1". The pattern is not anchored, so it also matches inside a longer string.
         /// </summary>
-        private static readonly string _gpuOverClockPattern = string.Format ("{0}:(?<{0}>{1})", "GPU_OVERCLOCK", "[\\w]+");
+        private static readonly string _gpuOverClockPattern = string.Format ("{0}:(?<{0}>{1})", GAMING_CENTER_ACTION.GPU_OVERCLOCK, "[\\w]+");
 
         private System.Timers.Timer _timer = null;
         private bool _isACMode = false;
@@ -347,7 +347,6 @@ namespace GPUTrayIcon
                 // set. tCount is 1-based inside the loop.
                 new Thread (() =>
                 {
-                    var manualResetEvent = new System.Threading.AutoResetEvent(false);
                     var tCount = 0;
                     while (tCount++ < 10 && App.GPUDefaultData == null)
                     {
@@ -398,11 +397,6 @@ namespace GPUTrayIcon
                         // retrying.
                         App.GPUDefaultData = gpuDefaultData;
 
-                    }
-                    if (manualResetEvent != null)
-                    {
-                        manualResetEvent.Close();
-                        manualResetEvent = null;
                     }
                     // If no attempt yielded defaults, the app shows a message and exits with code
                     // -1.
@@ -559,12 +553,12 @@ namespace GPUTrayIcon
 
         private void _timer_Elapsed_Org(object sender, ElapsedEventArgs e)
         {
-            var x = sender as System.Timers.Timer;
-            if (x == null)
+            var timer = sender as System.Timers.Timer;
+            if (timer == null)
             {
                 return;
             }
-            x.Stop();
+            timer.Stop();
             try
             {
                 // cpu and gpu fan.
@@ -640,12 +634,12 @@ namespace GPUTrayIcon
                     LogWriter<MainWindow2>.log_info("read_gpu_info failed", "_timer_Elapsed");
                     return;
                 }
-                var refIGPUTemperature = int.MinValue;
-                var refDGPUTemperature = int.MinValue;
+                var fanSpeed = int.MinValue;
+                var powerLimit = int.MinValue;
                 var gpuTemperature = int.MinValue;
                 var curGpuClock = int.MinValue;
                 var curMemoryClock = int.MinValue;
-                if (GPUInfoParser.read_gpu_variable_data2(buffer, out curGpuClock, out curMemoryClock, out gpuTemperature, out refIGPUTemperature, out refDGPUTemperature) == false)
+                if (GPUInfoParser.read_gpu_variable_data2(buffer, out curGpuClock, out curMemoryClock, out gpuTemperature, out fanSpeed, out powerLimit) == false)
                 {
                     LogWriter<MainWindow2>.log_info("read_gpu_variable_data2 failed", "_timer_Elapsed");
                     return;
@@ -669,9 +663,9 @@ namespace GPUTrayIcon
             }
             finally
             {
-                if (x != null)
+                if (timer != null)
                 {
-                    x.Start();
+                    timer.Start();
                 }
             }
         }
@@ -684,12 +678,12 @@ namespace GPUTrayIcon
         /// </summary>
         private void _timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            var x = sender as System.Timers.Timer;
-            if (x == null)
+            var timer = sender as System.Timers.Timer;
+            if (timer == null)
             {
                 return;
             }
-            x.Stop();
+            timer.Stop();
             try
             {
                 // cpu and gpu fan.
@@ -872,9 +866,9 @@ namespace GPUTrayIcon
             }
             finally
             {
-                if (x != null)
+                if (timer != null)
                 {
-                    x.Start();
+                    timer.Start();
                 }
             }
         }
@@ -897,7 +891,7 @@ namespace GPUTrayIcon
                 ShowInTaskbar = true;
             }
 
-            if ((int)this.WindowState != (int)WindowState.Normal)
+            if (this.WindowState != WindowState.Normal)
             {
                 this.WindowState = WindowState.Normal;
             }
@@ -1041,13 +1035,12 @@ namespace GPUTrayIcon
                 LogWriter<MainWindow>.log_info("Can't find " + windowName, "send_copy_data_msg_to_window");
                 return bRet;
             }
-            var previousBitCheckedClockState = msg;
             CopyDataStruct cds;
             cds.dwData = IntPtr.Zero;
-            cds.lpData = previousBitCheckedClockState;
+            cds.lpData = msg;
             // The byte count uses the system ANSI encoding plus 1 for the terminating null. For
             // example, "ab" gives 3.
-            cds.cbData = Encoding.Default.GetBytes(previousBitCheckedClockState).Length + 1;
+            cds.cbData = Encoding.Default.GetBytes(msg).Length + 1;
 
             try
             {
@@ -1081,15 +1074,15 @@ namespace GPUTrayIcon
                     LogWriter<MainWindowMaster>.log_info ("items.Length < 2", "do_copy_data_action");
                     return;
                 }
-                var isOldValueMatchDefreshRate = System.Text.RegularExpressions.Regex.IsMatch (items [1], _gpuOverClockPattern);
-                if (isOldValueMatchDefreshRate == false)
+                var isGpuOverClockMatched = System.Text.RegularExpressions.Regex.IsMatch (items [1], _gpuOverClockPattern);
+                if (isGpuOverClockMatched == false)
                 {
                     LogWriter<MainWindowMaster>.log_info ("gpuOVerClockPattern not matched", "do_copy_data_action");
                     return;
                 }
-                var oldValueMatchResult = System.Text.RegularExpressions.Regex.Match (items [1], _gpuOverClockPattern);
-                var gpuOVerClockStr = oldValueMatchResult.Groups ["GPU_OVERCLOCK"].Value;
-                var gpuOverClockOn = (gpuOVerClockStr == "1") ? true : false;
+                var gpuOverClockMatch = System.Text.RegularExpressions.Regex.Match (items [1], _gpuOverClockPattern);
+                var gpuOVerClockStr = gpuOverClockMatch.Groups [GAMING_CENTER_ACTION.GPU_OVERCLOCK].Value;
+                var gpuOverClockOn = (gpuOVerClockStr == "1");
 
                 // Off AC only the preference is stored. The IsACMode setter reads it and applies
                 // the clocks when AC power returns.
@@ -1150,7 +1143,6 @@ namespace GPUTrayIcon
             if ((int)wParam == PBT_POWERSETTINGCHANGE)
             {
                 var setting = (POWERBROADCAST_SETTING) Marshal.PtrToStructure (lParam, typeof (POWERBROADCAST_SETTING));
-                var ptr = (IntPtr) ((Int64) lParam + Marshal.SizeOf (setting));
                 if (setting.PowerSetting == GUID_ACDC_POWER_SOURCE)
                 {
                     // Windows reports the power source as 0 for AC, 1 for battery and 2 for a
