@@ -103,7 +103,7 @@ namespace GPUTrayIcon
                 _isACMode = value;
                 _enterACModeChangeTime = DateTime.Now;
 
-                bool overClockOn = false;
+                bool fanFullSpeedOn = false;
                 if (value)
                 {
                     _enterACModeTime = DateTime.Now;
@@ -116,13 +116,13 @@ namespace GPUTrayIcon
                         GPUFanSpeedFullOnControl.IsEnabled = true;
                         // Full fan speed is shown as on only when overclocking is also on. This
                         // value also decides whether the DGPU timer is started below.
-                        overClockOn = GPUFanSpeedFullOnControl.Power4GearON = (App.UserOverLock ? App.UserGPUFanSpeedFullOn : false);
+                        fanFullSpeedOn = GPUFanSpeedFullOnControl.Power4GearON = (App.UserOverLock ? App.UserGPUFanSpeedFullOn : false);
                         GPUFanSpeedFullOnControl.Opacity = 1;
                         Grid.SetRow(textBlockMark, 1);
                     });
                     try
                     {
-                        // Dispatcher.Invoke is synchronous, so overClockOn is assigned before it
+                        // Dispatcher.Invoke is synchronous, so fanFullSpeedOn is assigned before it
                         // is read below. With an asynchronous call it would still be false there,
                         // and the DGPU timer would never start from this setter.
                         Dispatcher.Invoke(act);
@@ -167,7 +167,7 @@ namespace GPUTrayIcon
 
                 if (value)
                 {
-                    if (overClockOn)
+                    if (fanFullSpeedOn)
                     {
                         _DGPUCheckTimer.Start();
                     }
@@ -409,10 +409,9 @@ namespace GPUTrayIcon
                     bool b = false;
 
                     //the monitor class is used to prevent the further windows be create.
-                    WindowEEDebug This = this;
                     try
                     {
-                        System.Threading.Monitor.Enter(This, ref b);
+                        System.Threading.Monitor.Enter(this, ref b);
 
                         try
                         {
@@ -430,7 +429,7 @@ namespace GPUTrayIcon
                     {
                         if (b)
                         {
-                            System.Threading.Monitor.Exit(This);
+                            System.Threading.Monitor.Exit(this);
                         }
                     }
                 }));
@@ -439,10 +438,9 @@ namespace GPUTrayIcon
                 {
                     //the monitor class is used to prevent the further windows be create.
                     bool b = false;
-                    WindowEEDebug windowCheck = this;
                     try
                     {
-                        System.Threading.Monitor.Enter(windowCheck, ref b);
+                        System.Threading.Monitor.Enter(this, ref b);
 
                         try
                         {
@@ -462,7 +460,7 @@ namespace GPUTrayIcon
                     {
                         if (b)
                         {
-                            System.Threading.Monitor.Exit(windowCheck);
+                            System.Threading.Monitor.Exit(this);
                         }
                     }
                 }));
@@ -497,8 +495,6 @@ namespace GPUTrayIcon
                 // shown meanwhile, with Apply disabled.
                 System.Threading.Thread readThread = new System.Threading.Thread(new ThreadStart(() =>
                 {
-                    AutoResetEvent wait_event = new AutoResetEvent(false);
-
                     int index = 0;
                     string gpu_info_data = string.Empty;
                     // Runs up to 10 rounds, each with up to 3 reads 10 ms apart, and stops as soon
@@ -571,12 +567,6 @@ namespace GPUTrayIcon
                         // After the loop, gpu_info_data holds the last successful read. It is
                         // parsed again below for the current deltas.
                         App.GPUDefaultData = gpu_default_data;
-                    }
-
-                    if (wait_event != null)
-                    {
-                        wait_event.Close();
-                        wait_event = null;
                     }
 
 
@@ -712,13 +702,13 @@ namespace GPUTrayIcon
                         app.check_read_default_value_for_JM(App.GPUDefaultData.DefaultBoostClock);
 
 
-                        // Flags 0 (DEVICE_NOTIFY_WINDOW_HANDLE) delivers the notifications as
+                        // DEVICE_NOTIFY_WINDOW_HANDLE delivers the notifications as
                         // WM_POWERBROADCAST to this window, where WndProc passes them to
                         // OnPowerBroadcast.
                         RegisterPowerSettingNotification(
                                                                          _curWindowHandle,
                                                                          ref GUID_ACDC_POWER_SOURCE,
-                                                                         0);
+                                                                         DEVICE_NOTIFY_WINDOW_HANDLE);
 
                         power4GearStatusControl.Power4GearON = false;
                         power4GearStatusControl.Opacity = 0.3;
@@ -734,11 +724,11 @@ namespace GPUTrayIcon
                                 {
                                     GPUFanSpeedFullOnControl.IsEnabled = true;
 
-                                    bool temp = false;
+                                    bool fanFullSpeedOn = false;
 
-                                    // temp is read on the UI thread because the control cannot be
-                                    // read from the worker thread below.
-                                    temp = GPUFanSpeedFullOnControl.Power4GearON = App.UserGPUFanSpeedFullOn;
+                                    // fanFullSpeedOn is read on the UI thread because the control
+                                    // cannot be read from the worker thread below.
+                                    fanFullSpeedOn = GPUFanSpeedFullOnControl.Power4GearON = App.UserGPUFanSpeedFullOn;
 
                                     // The fan choice is applied after the clocks. When full speed
                                     // is not requested, it is switched off explicitly.
@@ -750,7 +740,7 @@ namespace GPUTrayIcon
                                                                                               App.GPUDefaultData.DefaultBoostClock + _curGpuDeltaValue,
                                                                                               App.GPUDefaultData.DefaultMemoryClock + _curMemoryClockDeltaValue);
 
-                                            if (temp)
+                                            if (fanFullSpeedOn)
                                             {
                                                 _DGPUCheckTimer.Start();
                                             }
@@ -1048,8 +1038,8 @@ namespace GPUTrayIcon
                     }
                     else
                     {
-                        int base2 = int.MinValue;
-                        int base3 = int.MinValue;
+                        int fanSpeed = int.MinValue;
+                        int powerLimit = int.MinValue;
 
                         int gpuTemperature = int.MinValue;
 
@@ -1061,8 +1051,8 @@ namespace GPUTrayIcon
                                                         out curGpuClock,
                                                         out curMemoryClock,
                                                         out gpuTemperature,
-                                                        out base2,
-                                                        out base3))
+                                                        out fanSpeed,
+                                                        out powerLimit))
                         {
                             LogWriter<MainWindow2>.log_info(
                                                             "read_gpu_variable_data2 failed",
@@ -1503,14 +1493,13 @@ namespace GPUTrayIcon
                 return retValue;
             }
 
-            string dataStr = msg;
             CopyDataStruct data;
             data.dwData = IntPtr.Zero;
-            data.lpData = dataStr;
+            data.lpData = msg;
             // cbData counts the bytes of the string in the system default code page, plus one for
             // the terminating null. The method returns true once SendMessage returns; the
             // receiver's result is not checked.
-            data.cbData = System.Text.Encoding.Default.GetBytes(dataStr).Length + 1;
+            data.cbData = System.Text.Encoding.Default.GetBytes(msg).Length + 1;
             try
             {
                 WindowHelper.SendMessage(wndHandle, WindowHelper.WM_COPYDATA, 0, ref data);
@@ -1582,8 +1571,8 @@ namespace GPUTrayIcon
                     if (App.UserOverLock)
                     {
                         GPUFanSpeedFullOnControl.IsEnabled = true;
-                        bool temp = false;
-                        temp = GPUFanSpeedFullOnControl.Power4GearON = App.UserGPUFanSpeedFullOn;
+                        bool fanFullSpeedOn = false;
+                        fanFullSpeedOn = GPUFanSpeedFullOnControl.Power4GearON = App.UserGPUFanSpeedFullOn;
 
                         System.Threading.Thread overClockThread = new System.Threading.Thread(new ThreadStart(() =>
                         {
@@ -1593,7 +1582,7 @@ namespace GPUTrayIcon
                                                                                  App.GPUDefaultData.DefaultBoostClock + _curGpuDeltaValue,
                                                                                  App.GPUDefaultData.DefaultMemoryClock + _curMemoryClockDeltaValue);
 
-                                if (temp)
+                                if (fanFullSpeedOn)
                                 {
                                     _DGPUCheckTimer.Start();
                                 }
@@ -1661,8 +1650,6 @@ namespace GPUTrayIcon
                 POWERBROADCAST_SETTING ps = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(
                                                                 lParam,
                                                                 typeof(POWERBROADCAST_SETTING));
-
-                var index = lParam + Marshal.SizeOf(ps);
 
                 if (ps.PowerSetting == GUID_ACDC_POWER_SOURCE)
                 {
@@ -1775,11 +1762,10 @@ namespace GPUTrayIcon
 
         private void buttonMinimize_Click(object sender, RoutedEventArgs e)
         {
-            WindowEEDebug windowWatcher = this;
             bool b = false;
             try
             {
-                System.Threading.Monitor.Enter((windowWatcher = this), ref b);
+                System.Threading.Monitor.Enter(this, ref b);
 
                 try
                 {
@@ -1794,18 +1780,17 @@ namespace GPUTrayIcon
             {
                 if (b)
                 {
-                    System.Threading.Monitor.Exit(windowWatcher);
+                    System.Threading.Monitor.Exit(this);
                 }
             }
         }
 
         private void buttonClose_Click(object sender, RoutedEventArgs e)
         {
-            WindowEEDebug windowWatcher = this;
             bool b = false;
             try
             {
-                System.Threading.Monitor.Enter((windowWatcher = this), ref b);
+                System.Threading.Monitor.Enter(this, ref b);
                 try
                 {
                     // Hides the window to the tray. OnClosed and its clock reset run only from the
@@ -1821,7 +1806,7 @@ namespace GPUTrayIcon
             {
                 if (b)
                 {
-                    System.Threading.Monitor.Exit(windowWatcher);
+                    System.Threading.Monitor.Exit(this);
                 }
             }
         }
@@ -1865,11 +1850,10 @@ namespace GPUTrayIcon
 
                 foreach (var item in gpuOverClockSettingList)
                 {
-                    var temp = string.Format("<Model Name=\"{0}\" GpuClock=\"{1}\" MemoryClock=\"{2}\" />",
+                    sb.AppendLine(string.Format("<Model Name=\"{0}\" GpuClock=\"{1}\" MemoryClock=\"{2}\" />",
                                                                item.Key,
                                                                item.Value.GPUOverClock,
-                                                               item.Value.MemoryClock);
-                    sb.AppendLine(temp);
+                                                               item.Value.MemoryClock));
                 }
 
                 sb.AppendLine("</EETestConfig>");
@@ -2049,10 +2033,9 @@ namespace GPUTrayIcon
         {
             //the monitor class is used to prevent the further windows be create.
             bool b = false;
-            WindowEEDebug This = this;
             try
             {
-                System.Threading.Monitor.Enter(This, ref b);
+                System.Threading.Monitor.Enter(this, ref b);
 
                 int value = int.MinValue;
                 int memoryClock = int.MinValue;
@@ -2131,7 +2114,7 @@ namespace GPUTrayIcon
             {
                 if (b)
                 {
-                    System.Threading.Monitor.Exit(This);
+                    System.Threading.Monitor.Exit(this);
                 }
             }
         }
