@@ -31,8 +31,7 @@ namespace GPUTrayIcon
         private const int WM_POWERBROADCAST = 0x0218;
         private const int PBT_POWERSETTINGCHANGE = 0x8013;
         /// <summary>
-        /// Flag for a window-handle recipient. The registration call below passes the same value as
-        /// the literal 0.
+        /// Flag for a window-handle recipient, which the registration call below passes.
         /// </summary>
         private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0x00000000;
         // Structures
@@ -92,7 +91,7 @@ namespace GPUTrayIcon
                     return;
                 _isACMode = value;
                 _enterACModeChangeTime = DateTime.Now;
-                bool tempoverlock = false;
+                bool fanFullSpeedOn = false;
                 if (value)
                 {
                     _enterACModeTime = DateTime.Now;
@@ -109,11 +108,11 @@ namespace GPUTrayIcon
 
                             GPUFanSpeedFullOnControl.IsEnabled = true;
                             // The fan switch mirrors the saved choice only while the boost switch
-                            // is on. tempoverlock carries the result to the thread below.
+                            // is on. fanFullSpeedOn carries the result to the thread below.
                             // Dispatcher.Invoke runs synchronously, so the value is set before
                             // that thread starts; if Invoke throws, it stays false and the checker
                             // is not started.
-                            tempoverlock = GPUFanSpeedFullOnControl.Power4GearON = App.UserOverLock ? App.UserGPUFanSpeedFullOn : false;
+                            fanFullSpeedOn = GPUFanSpeedFullOnControl.Power4GearON = App.UserOverLock ? App.UserGPUFanSpeedFullOn : false;
                             GPUFanSpeedFullOnControl.Opacity = 1.0;
 
                             // Row 1 sits where the notice was, now hidden. On battery the mark
@@ -164,7 +163,7 @@ namespace GPUTrayIcon
                             // The checker starts only after this 2 s pause, and its own tick still
                             // waits until 8 s after AC mode began.
                             Thread.Sleep(2000);
-                            if (tempoverlock)
+                            if (fanFullSpeedOn)
                                 this._DGPUCheckTimer.Start();
                         }
                         catch
@@ -404,10 +403,6 @@ namespace GPUTrayIcon
                     if (fi.Name == "_thumbCenterOffset")
                     {
                         this._horizontalOffSetOfTrack = fi;
-                        if (track != null)
-                        {
-                            double dd = (double)fi.GetValue(track);
-                        }
                     }
                 }
                 WindowHelper.RegistrySpecialWindowMessage(_curWindowHandle, App.NotifyShowMsg);
@@ -436,9 +431,8 @@ namespace GPUTrayIcon
                 #region ==JM Model related==
                 // GPU data is read on a background thread. Every UI change goes back through
                 // Dispatcher.Invoke.
-                new Thread((ThreadStart)delegate()
+                new Thread(delegate()
                 {
-                    AutoResetEvent are = new AutoResetEvent(false);
                     int index = 0;
                     // Up to 10 passes, each with up to 3 read attempts 10 ms apart. The loop stops
                     // as soon as App.GPUDefaultData is set; a parse that leaves original null
@@ -486,11 +480,6 @@ namespace GPUTrayIcon
                             App.GPUDefaultData = original;
                         }
                     }
-                    if (are != null)
-                    {
-                        are.Close();
-                        are = null;
-                    }
                     // Without default GPU data nothing else can be set up, so the tool shows a
                     // message and exits with code -1.
                     if (App.GPUDefaultData == null)
@@ -525,7 +514,7 @@ namespace GPUTrayIcon
                         // Windows answers this registration with an immediate notification holding
                         // the current source, which sets IsACMode for the first time. It is done
                         // here, after both providers exist.
-                        RegisterPowerSettingNotification(_curWindowHandle, ref GUID_ACDC_POWER_SOURCE, 0);
+                        RegisterPowerSettingNotification(_curWindowHandle, ref GUID_ACDC_POWER_SOURCE, DEVICE_NOTIFY_WINDOW_HANDLE);
                         this.power4GearStatusControl.Power4GearChangeEvent += new Power4GearStatusControl.Power4GearChangeHandler(
                             delegate()
                             {
@@ -536,10 +525,11 @@ namespace GPUTrayIcon
                                     App.UserOverLock = power4GearStatusControl.Power4GearON;
                                     if (App.UserOverLock)
                                     {
-                                        bool temp = false;
+                                        bool fanFullSpeedOn = false;
                                         // Turning the boost on restores the fan switch to its
-                                        // saved choice. temp carries that choice into the thread.
-                                        temp = this.GPUFanSpeedFullOnControl.Power4GearON = App.UserGPUFanSpeedFullOn;
+                                        // saved choice. fanFullSpeedOn carries that choice into the
+                                        // thread.
+                                        fanFullSpeedOn = this.GPUFanSpeedFullOnControl.Power4GearON = App.UserGPUFanSpeedFullOn;
                                         this.GPUFanSpeedFullOnControl.IsEnabled = true;
                                         new Thread(delegate()
                                         {
@@ -549,7 +539,7 @@ namespace GPUTrayIcon
                                                 // With the fan choice on, forcing is left to the
                                                 // checker's ticks. With it off, the fan is released
                                                 // at once.
-                                                if (temp)
+                                                if (fanFullSpeedOn)
                                                     _DGPUCheckTimer.Start();
                                                 else
                                                     ACPIHelper.set_gpu_fan_full_speed(false);
@@ -624,7 +614,7 @@ namespace GPUTrayIcon
                         textBlockGPUModelName.Text = App.GPUDefaultData.MachineName;
 
                         // The default boost clock is the slider's lowest value.
-                        this.silderUserOverLock.Minimum = (double)App.GPUDefaultData.DefaultBoostClock;
+                        this.silderUserOverLock.Minimum = App.GPUDefaultData.DefaultBoostClock;
                         var s = App.MachineName.ToUpper();
                         switch (s)
                         {
@@ -633,7 +623,7 @@ namespace GPUTrayIcon
                                 // On G750JM the range runs from the default to the default plus
                                 // 100 and starts at the saved clock, e.g. default 1029 gives
                                 // 1029..1129.
-                                this.silderUserOverLock.Maximum = (double)(int)(App.GPUDefaultData.DefaultBoostClock + 100);
+                                this.silderUserOverLock.Maximum = App.GPUDefaultData.DefaultBoostClock + 100;
                                 {
                                     // Centers the value label under the thumb. halfWidth is half
                                     // of the wider of two widths: the measured "99999" and half
@@ -643,8 +633,7 @@ namespace GPUTrayIcon
                                     // pinned to 0 or to ActualWidth - 2*halfWidth, so it stays
                                     // within the slider.
                                     Size size = MeasureString("99999", textBlockUserOverLockValue);
-                                    var tempValue = app_.SwitchButtonWidth / 2;
-                                    double halfWidth = Math.Max(size.Width, tempValue) / 2;
+                                    double halfWidth = Math.Max(size.Width, app_.SwitchButtonWidth / 2) / 2;
                                     System.Threading.Thread.Sleep(50);
                                     double currentPos = (this.silderUserOverLock.Value - this.silderUserOverLock.Minimum) / (this.silderUserOverLock.Maximum - this.silderUserOverLock.Minimum) * this.silderUserOverLock.ActualWidth;
                                     if (currentPos < halfWidth)
@@ -719,7 +708,7 @@ namespace GPUTrayIcon
                     {
                         // The fan is forced only while AC, boost and fan switches are all on. Any
                         // one of them off releases it.
-                        bool enablDgpuFanFullSpeed = this.IsACMode && App.UserOverLock && App.UserGPUFanSpeedFullOn ? true : false;
+                        bool enablDgpuFanFullSpeed = this.IsACMode && App.UserOverLock && App.UserGPUFanSpeedFullOn;
                         ACPIHelper.set_gpu_fan_full_speed(enablDgpuFanFullSpeed);
                     }
                     else
@@ -1012,12 +1001,11 @@ namespace GPUTrayIcon
                 {
                     // ps.Data is the first byte after the DataLength field.
                     POWERBROADCAST_SETTING ps = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(lParam, typeof(POWERBROADCAST_SETTING));
-                    IntPtr pData = (IntPtr)((long)lParam + Marshal.SizeOf(ps));
                     if (ps.PowerSetting == GUID_ACDC_POWER_SOURCE)
                     {
                         // For the AC/DC setting 0 means mains, so any other value counts as
                         // battery.
-                        this.IsACMode = ps.Data == 0 ? true : false;
+                        this.IsACMode = ps.Data == 0;
                     }
                 }
                 catch { }
@@ -1243,8 +1231,7 @@ namespace GPUTrayIcon
                     Track track = this.silderUserOverLock.Template.FindName("PART_Track", this.silderUserOverLock) as Track;
                     double currentPos = (double)this._horizontalOffSetOfTrack.GetValue(track);
                     Size size = MeasureString("99999", this.textBlockUserOverLockValue);
-                    var tempValue = app_.SwitchButtonWidth / 2;
-                    double halfWidth = Math.Max(size.Width, tempValue) / 2;
+                    double halfWidth = Math.Max(size.Width, app_.SwitchButtonWidth / 2) / 2;
                     if (currentPos < halfWidth)
                     {
                         currentPos = 0;
@@ -1281,8 +1268,7 @@ namespace GPUTrayIcon
                 Track track = this.silderUserOverLock.Template.FindName("PART_Track", this.silderUserOverLock) as Track;
                 double currentPos = (double)this._horizontalOffSetOfTrack.GetValue(track);
                 Size size = MeasureString("99999", this.textBlockUserOverLockValue);
-                var tempValue = app_.SwitchButtonWidth / 2;
-                double halfWidth = Math.Max(size.Width, tempValue) / 2;
+                double halfWidth = Math.Max(size.Width, app_.SwitchButtonWidth / 2) / 2;
                 if (currentPos < halfWidth)
                 {
                     currentPos = 0;
