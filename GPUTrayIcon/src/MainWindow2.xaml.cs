@@ -461,7 +461,6 @@ namespace GPUTrayIcon
                 // the payload. For GUID_ACDC_POWER_SOURCE, 0 is treated as AC and any other value
                 // as not AC.
                 var settings = (POWERBROADCAST_SETTING)Marshal.PtrToStructure(lParam, typeof(POWERBROADCAST_SETTING));
-                IntPtr pData = (IntPtr)(lParam.ToInt64() + Marshal.SizeOf(settings));
                 if (settings.PowerSetting == GUID_ACDC_POWER_SOURCE)
                 {
                     // Is AC Power Mode
