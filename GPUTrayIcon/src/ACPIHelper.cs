@@ -68,8 +68,7 @@ namespace GPUTrayIcon
                     bool isSupported = getBit(retVal[0], 16);
                     if (isSupported)
                     {
-                        bool isFullSpeedOn = getBit(retVal[0], 19);
-                        isFullOn = isFullSpeedOn;
+                        isFullOn = getBit(retVal[0], 19);
                         success = true;
                     }
                 }
@@ -81,12 +80,12 @@ namespace GPUTrayIcon
             return success;
         }
         /// <summary>
-        /// fanSpeed1 keeps int.MinValue unless the device opens and bit 16 is set, so callers can
+        /// fanSpeed keeps int.MinValue unless the device opens and bit 16 is set, so callers can
         /// tell there was no reading.
         /// </summary>
-        public static bool get_gpu_fan_speed(out int fanSpeed1)
+        public static bool get_gpu_fan_speed(out int fanSpeed)
         {
-            fanSpeed1 = int.MinValue;
+            fanSpeed = int.MinValue;
             bool success = false;
             try
             {
@@ -99,13 +98,13 @@ namespace GPUTrayIcon
                     bool isSupported = getBit(retVal[0], 16);
                     if (isSupported)
                     {
-                        fanSpeed1 = 0;
+                        fanSpeed = 0;
                         // Bits 16 and 19 are flags, not part of the speed. Clearing them turns
                         // 0x00010032 into 0x32, which is 50.
                         int mask = (int)Math.Pow(2, 16);
                         int mask2 = (int)Math.Pow(2, 19);
-                        fanSpeed1 = retVal[0] & ~mask;
-                        fanSpeed1 = fanSpeed1 & ~mask2;
+                        fanSpeed = retVal[0] & ~mask;
+                        fanSpeed = fanSpeed & ~mask2;
                         success = true;
                     }
                 }
@@ -118,9 +117,9 @@ namespace GPUTrayIcon
         /// <summary>
         /// Same decoding as get_gpu_fan_speed, but for the 0x00110013 STSD entry.
         /// </summary>
-        public static bool get_cpu_fan_speed(out int fanSpeed1)
+        public static bool get_cpu_fan_speed(out int fanSpeed)
         {
-            fanSpeed1 = int.MinValue;
+            fanSpeed = int.MinValue;
             bool success = false;
             try
             {
@@ -132,11 +131,11 @@ namespace GPUTrayIcon
                     bool isSupported = getBit(retVal[0], 16);
                     if (isSupported)
                     {
-                        fanSpeed1 = 0;
+                        fanSpeed = 0;
                         int mask = (int)Math.Pow(2, 16);
                         int mask2 = (int)Math.Pow(2, 19);
-                        fanSpeed1 = retVal[0] & ~mask;
-                        fanSpeed1 = fanSpeed1 & ~mask2;
+                        fanSpeed = retVal[0] & ~mask;
+                        fanSpeed = fanSpeed & ~mask2;
                         success = true;
                     }
                 }
@@ -200,8 +199,8 @@ namespace GPUTrayIcon
                     int[] retVal = new int[1];
                     // 0x00110014 = GPU fan keys
                     int fanSpeed = isFullSpeedOn ? 1 : 0;
-                    bool mask = Two_WMIMethod_INT(ParserMethodStr("SVED"), (int)new System.ComponentModel.Int32Converter().ConvertFromString("0x00110014"), fanSpeed, retVal);
-                    if (mask)
+                    bool isCalled = Two_WMIMethod_INT(ParserMethodStr("SVED"), (int)new System.ComponentModel.Int32Converter().ConvertFromString("0x00110014"), fanSpeed, retVal);
+                    if (isCalled)
                     {
                         // The call returning true is not enough; only a result of 1 from the
                         // firmware counts as success.
