@@ -97,22 +97,22 @@ namespace GPUTrayIcon
             bool return_value = false;
             desktopOverriding = int.MinValue;
 
-            Microsoft.Win32.RegistryKey regConsole = null;
+            Microsoft.Win32.RegistryKey baseKey = null;
 
             // The registry view is chosen to match the OS bitness. Each of the three readers
             // repeats the same pattern on HKCU\Control Panel\Desktop.
             if (Environment.Is64BitOperatingSystem)
             {
-                regConsole = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
+                baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
             }
             else
             {
-                regConsole = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32);
+                baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32);
             }
 
-            Microsoft.Win32.RegistryKey pPowerCplStatus = regConsole.OpenSubKey(@"Control Panel\Desktop", false);
+            Microsoft.Win32.RegistryKey desktopKey = baseKey.OpenSubKey(@"Control Panel\Desktop", false);
 
-            if (pPowerCplStatus == null)
+            if (desktopKey == null)
             {
                 return return_value;
             }
@@ -123,7 +123,7 @@ namespace GPUTrayIcon
             {
                 // "failed" serves as the marker for a missing value, so a stored value that reads
                 // "failed" is handled exactly like a missing one.
-                string keyValue = pPowerCplStatus.GetValue("DesktopDPIOverride", "failed").ToString();
+                string keyValue = desktopKey.GetValue("DesktopDPIOverride", "failed").ToString();
                 if (keyValue != "failed")
                 {
                     // The method still returns true when the text does not parse.
@@ -144,10 +144,10 @@ namespace GPUTrayIcon
             {
                 // The subkey is closed on every path once it has been opened, including after an
                 // exception.
-                if (pPowerCplStatus != null)
+                if (desktopKey != null)
                 {
-                    pPowerCplStatus.Close();
-                    pPowerCplStatus = null;
+                    desktopKey.Close();
+                    desktopKey = null;
                 }
             }
 
@@ -162,20 +162,20 @@ namespace GPUTrayIcon
             bool return_value = false;
             win8DPIScalling = false;
 
-            Microsoft.Win32.RegistryKey regConsole = null;
+            Microsoft.Win32.RegistryKey baseKey = null;
 
             if (Environment.Is64BitOperatingSystem)
             {
-                regConsole = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
+                baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
             }
             else
             {
-                regConsole = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32);
+                baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32);
             }
 
-            Microsoft.Win32.RegistryKey pPowerCplStatus = regConsole.OpenSubKey(@"Control Panel\Desktop", false);
+            Microsoft.Win32.RegistryKey desktopKey = baseKey.OpenSubKey(@"Control Panel\Desktop", false);
 
-            if (pPowerCplStatus == null)
+            if (desktopKey == null)
             {
                 return return_value;
             }
@@ -184,12 +184,12 @@ namespace GPUTrayIcon
 
             try
             {
-                string temp = pPowerCplStatus.GetValue("Win8DpiScaling", "failed").ToString();
-                if (temp != "failed")
+                string keyValue = desktopKey.GetValue("Win8DpiScaling", "failed").ToString();
+                if (keyValue != "failed")
                 {
                     // A value that does not parse leaves 0, so it reads as disabled, while the
                     // method still returns true.
-                    int.TryParse(temp, out DWORD_Win8DPI);
+                    int.TryParse(keyValue, out DWORD_Win8DPI);
                     win8DPIScalling = (DWORD_Win8DPI == 1);
                     return_value = true;
                 }
@@ -199,10 +199,10 @@ namespace GPUTrayIcon
             }
             finally
             {
-                if (pPowerCplStatus != null)
+                if (desktopKey != null)
                 {
-                    pPowerCplStatus.Close();
-                    pPowerCplStatus = null;
+                    desktopKey.Close();
+                    desktopKey = null;
                 }
             }
 
@@ -217,27 +217,27 @@ namespace GPUTrayIcon
             bool return_value = false;
             logPixels = 96;
 
-            Microsoft.Win32.RegistryKey regConsole = null;
+            Microsoft.Win32.RegistryKey baseKey = null;
 
             if (Environment.Is64BitOperatingSystem)
             {
-                regConsole = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
+                baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry64);
             }
             else
             {
-                regConsole = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32);
+                baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32);
             }
 
-            Microsoft.Win32.RegistryKey pPowerCplStatus = regConsole.OpenSubKey(@"Control Panel\Desktop", false);
+            Microsoft.Win32.RegistryKey desktopKey = baseKey.OpenSubKey(@"Control Panel\Desktop", false);
 
-            if (pPowerCplStatus == null)
+            if (desktopKey == null)
             {
                 return return_value;
             }
 
             try
             {
-                string keyValue = pPowerCplStatus.GetValue("LogPixels", "failed").ToString();
+                string keyValue = desktopKey.GetValue("LogPixels", "failed").ToString();
                 if (keyValue != "failed")
                 {
                     // TryParse sets logPixels to 0 when it fails, which overwrites the 96 default,
@@ -251,10 +251,10 @@ namespace GPUTrayIcon
             }
             finally
             {
-                if (pPowerCplStatus != null)
+                if (desktopKey != null)
                 {
-                    pPowerCplStatus.Close();
-                    pPowerCplStatus = null;
+                    desktopKey.Close();
+                    desktopKey = null;
                 }
             }
 
