@@ -131,25 +131,13 @@ namespace GPUControlInstallLib
                 if (silentLevel <= 3)
                 {
                     _isSilentInstall = true;
-                    bool hasAdminRight = IsAdmin();
-                    if (!hasAdminRight)
+                    if (!IsAdmin())
                     {
                         // No Administrative permission
-                        uint type = (uint)(MessageBoxOptions.Topmost | MessageBoxOptions.SystemModal | MessageBoxOptions.OkCancel);
-                        IntPtr hWnd = IntPtr.Zero;
-                        MessageBox(hWnd, "please silent-install BRIVERIA GPU Tweak with administrative privilege", "", (int)type);
-                        try
-                        {
-                            // The install exception stops the install here; the installer then
-                            // rolls back.
-                            throw new InstallException("please silent-install BRIVERIA GPU Tweak with administrative privilege");
-                        }
-                        catch
-                        {
-                            // The bare throw keeps the original stack trace; catching and
-                            // rethrowing leaves the behaviour the same as having no try.
-                            throw;
-                        }
+                        MessageBox(IntPtr.Zero, "please silent-install BRIVERIA GPU Tweak with administrative privilege", "", (int)(MessageBoxOptions.Topmost | MessageBoxOptions.SystemModal | MessageBoxOptions.OkCancel));
+                        // The install exception stops the install here; the installer then rolls
+                        // back.
+                        throw new InstallException("please silent-install BRIVERIA GPU Tweak with administrative privilege");
                     }
                     else
                     {
@@ -182,9 +170,7 @@ namespace GPUControlInstallLib
             {
                 if (!_isSilentInstall)
                 {
-                    uint type = (uint)(MessageBoxOptions.Topmost | MessageBoxOptions.SystemModal | MessageBoxOptions.OkCancel);
-                    IntPtr hWnd = IntPtr.Zero;
-                    MessageBox(hWnd, "BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt", "", (int)type);
+                    MessageBox(IntPtr.Zero, "BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt", "", (int)(MessageBoxOptions.Topmost | MessageBoxOptions.SystemModal | MessageBoxOptions.OkCancel));
                 }
                 else
                 {
@@ -193,14 +179,7 @@ namespace GPUControlInstallLib
                     write_file(_silentInstallLogFile,"BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt");
                 }
 
-                try
-                {
-                    throw new InstallException("BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt");
-                }
-                catch
-                {
-                    throw;
-                }
+                throw new InstallException("BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt");
             }
 
             // Reached only when neither failure path above has thrown.
@@ -265,23 +244,14 @@ namespace GPUControlInstallLib
             {
                 if (!_isSilentInstall)
                 {
-                    uint type = (uint)(MessageBoxOptions.Topmost | MessageBoxOptions.SystemModal | MessageBoxOptions.OkCancel);
-                    IntPtr hWnd = IntPtr.Zero;
-                    MessageBox(hWnd, "BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt", "", (int)type);
+                    MessageBox(IntPtr.Zero, "BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt", "", (int)(MessageBoxOptions.Topmost | MessageBoxOptions.SystemModal | MessageBoxOptions.OkCancel));
                 }
                 else
                 {
                     write_file(_silentInstallLogFile, "BRIVERIA GPU Tweak could not be installed because the configuration file is missing or corrupt");
                 }
 
-                try
-                {
-                    this.Rollback(savedState);
-                }
-                catch
-                {
-                    throw;
-                }
+                this.Rollback(savedState);
 
                 // On this path the helper never runs and base.OnCommitted is skipped.
                 return;
