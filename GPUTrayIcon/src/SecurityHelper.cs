@@ -16,8 +16,7 @@ namespace GPUTrayIcon
 
 		public static string create_encrypted_string(string source)
 		{
-			string temp_string = source;
-			return SecurityHelper.EncryptAES256(temp_string, SecurityHelper._key, SecurityHelper._iv);
+			return SecurityHelper.EncryptAES256(source, SecurityHelper._key, SecurityHelper._iv);
 		}
 
 		public static string create_decrypted_string(string encryptData)
