@@ -26,9 +26,9 @@ namespace GPUTrayIcon
         {
             // m_lanID is not assigned again anywhere in this class, so it stays "0400" whichever
             // texts are chosen.
-            m_lanID = "0400"
+            m_lanID = "0400";
 
-            ; try
+            try
             {
                 // This is created before anything else because every branch, and the catch as
                 // well, writes into it.
@@ -40,13 +40,13 @@ namespace GPUTrayIcon
                 // choice, so the system UI language is used.
                 if (curlanID.Length != 4)
                 {
-                    int x;
+                    int uiLanguage;
                     String curLanID;
-                    x = GetUserDefaultUILanguage();
+                    uiLanguage = GetUserDefaultUILanguage();
                     // "x8" gives eight lower-case hex digits and Substring(4, 4) keeps the low 16
                     // bits. For example, 0x0409 becomes "00000409" and then "0409", which matches
                     // the lower-case labels.
-                    curLanID = x.ToString("x8").Substring(4, 4);
+                    curLanID = uiLanguage.ToString("x8").Substring(4, 4);
 
                     // A system language that has no case of its own gets the texts of the default
                     // branch in my_get_lang_string.
@@ -87,10 +87,10 @@ namespace GPUTrayIcon
                         // A four-character value that is not in the list falls back to the system
                         // UI language, the same as a value of the wrong length.
                         default:
-                            int x;
+                            int uiLanguage;
                             String curLanID;
-                            x = GetUserDefaultUILanguage();
-                            curLanID = x.ToString("x8").Substring(4, 4);
+                            uiLanguage = GetUserDefaultUILanguage();
+                            curLanID = uiLanguage.ToString("x8").Substring(4, 4);
                             my_get_lang_string(curLanID);
                             break;
                     }
