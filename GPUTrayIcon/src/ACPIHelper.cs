@@ -61,7 +61,7 @@ namespace GPUTrayIcon
                 {
                     int[] retVal = new int[1];
                     // 0x00110014 = STSD(gpu,on/off)
-                    One_Method_INT(ParserMethodStr("STSD"), (int)new System.ComponentModel.Int32Converter().ConvertFromString("0x00110014"), retVal);
+                    One_Method_INT(ParserMethodStr("STSD"), 0x00110014, retVal);
 
                     // Bit 16 marks the GPU fan entry as supported. Bit 19 is read only when this
                     // bit is set.
@@ -93,7 +93,7 @@ namespace GPUTrayIcon
                 {
                     int[] retVal = new int[1];
                     // 0x00110014 = STSD
-                    One_Method_INT(ParserMethodStr("STSD"), (int)new System.ComponentModel.Int32Converter().ConvertFromString("0x00110014"), retVal);
+                    One_Method_INT(ParserMethodStr("STSD"), 0x00110014, retVal);
 
                     bool isSupported = getBit(retVal[0], 16);
                     if (isSupported)
@@ -126,7 +126,7 @@ namespace GPUTrayIcon
                 if (InitializeATKACPIDevice())
                 {
                     int[] retVal = new int[1];
-                    One_Method_INT(ParserMethodStr("STSD"), (int)new System.ComponentModel.Int32Converter().ConvertFromString("0x00110013"), retVal);
+                    One_Method_INT(ParserMethodStr("STSD"), 0x00110013, retVal);
 
                     bool isSupported = getBit(retVal[0], 16);
                     if (isSupported)
@@ -156,7 +156,7 @@ namespace GPUTrayIcon
                 {
                     int[] retVal = new int[1];
                     // 0x00090014 = GPU_OCTABLE
-                    One_Method_INT(ParserMethodStr("STSD"), (int)new System.ComponentModel.Int32Converter().ConvertFromString("0x00090014"), retVal);
+                    One_Method_INT(ParserMethodStr("STSD"), 0x00090014, retVal);
                     bool isSupported = getBit(retVal[0], 16);
                     if (isSupported)
                     {
@@ -199,7 +199,7 @@ namespace GPUTrayIcon
                     int[] retVal = new int[1];
                     // 0x00110014 = GPU fan keys
                     int fanSpeed = isFullSpeedOn ? 1 : 0;
-                    bool isCalled = Two_WMIMethod_INT(ParserMethodStr("SVED"), (int)new System.ComponentModel.Int32Converter().ConvertFromString("0x00110014"), fanSpeed, retVal);
+                    bool isCalled = Two_WMIMethod_INT(ParserMethodStr("SVED"), 0x00110014, fanSpeed, retVal);
                     if (isCalled)
                     {
                         // The call returning true is not enough; only a result of 1 from the
