@@ -642,25 +642,25 @@ namespace GPUTrayIcon
                             // 1000, a saved 1150 gives a delta of 150 and a saved 900 gives 0.
                             var settingValue = _gpuClockOverClockSetting[App.MachineName.ToUpper()];
 
-                            var settingGDeltaClock = settingValue.GPUOverClock;
-                            var settingMDeltaClock = settingValue.MemoryClock;
+                            var settingGpuClock = settingValue.GPUOverClock;
+                            var settingMemoryClock = settingValue.MemoryClock;
 
-                            if (settingGDeltaClock < App.GPUDefaultData.DefaultBoostClock)
+                            if (settingGpuClock < App.GPUDefaultData.DefaultBoostClock)
                             {
                                 _curGpuDeltaValue = 0;
                             }
                             else
                             {
-                                _curGpuDeltaValue = settingGDeltaClock - App.GPUDefaultData.DefaultBoostClock;
+                                _curGpuDeltaValue = settingGpuClock - App.GPUDefaultData.DefaultBoostClock;
                             }
 
-                            if (settingMDeltaClock < App.GPUDefaultData.DefaultMemoryClock)
+                            if (settingMemoryClock < App.GPUDefaultData.DefaultMemoryClock)
                             {
                                 _curMemoryClockDeltaValue = 0;
                             }
                             else
                             {
-                                _curMemoryClockDeltaValue = settingMDeltaClock - App.GPUDefaultData.DefaultMemoryClock;
+                                _curMemoryClockDeltaValue = settingMemoryClock - App.GPUDefaultData.DefaultMemoryClock;
                             }
                         }//if-else (!_gpuClockOverClockSetting.ContainsKey(App.MachineName.ToUpper()))#2
                     }//if-else (!read_test_mode_setting(out _gpuClockOverClockSetting))
