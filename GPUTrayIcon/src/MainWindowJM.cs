@@ -615,8 +615,7 @@ namespace GPUTrayIcon
 
                         // The default boost clock is the slider's lowest value.
                         this.silderUserOverLock.Minimum = App.GPUDefaultData.DefaultBoostClock;
-                        var s = App.MachineName.ToUpper();
-                        switch (s)
+                        switch (App.MachineName.ToUpper())
                         {
                             case "G750JM":
                                 this.silderUserOverLock.Value = App.UserGpuClock;
